@@ -186,6 +186,7 @@ internal enum tUsiType : int {
   eStringUsi = 23,
   eEnumUsi = 24,
   eTimeUsi = 30,
+  eByteStreamUsi = 31,
   eInstanceUsi = 40,
   eStoreUsi = 41,
   eClientType01Usi = 101,
