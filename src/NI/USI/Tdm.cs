@@ -238,8 +238,7 @@ namespace NI.USI
             switch (type)
             {
               case tUsiType.eInt8Usi:
-                // Int8 data is read into a byte array, so its values come back unsigned.
-                ArrayToObject_<byte>(Api.usiContainerGetArrayInt8(src, ref status), size, ref target);
+                ArrayToObject_<sbyte>(Api.usiContainerGetArrayInt8(src, ref status), size, ref target);
                 break;
               case tUsiType.eInt16Usi:
                 ArrayToObject_<short>(Api.usiContainerGetArrayInt16(src, ref status), size, ref target);
