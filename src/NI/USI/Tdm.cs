@@ -74,9 +74,9 @@ namespace NI.USI
         /// </summary>
         public void Close()
         {
-            // Every key handed out, including the environment, is released and cleared here, so
-            // keys from before a Close are invalid afterwards.
-            if (alreadyOpen_)
+            // Every key handed out, including the environment, is released and cleared here, even
+            // without a successful open, so keys from before a Close are invalid afterwards.
+            if (alreadyOpen_ || 0 != keys_.Count)
             {
                 foreach(KeyValuePair<int, IntPtr> pair in keys_) 
                 {
@@ -84,8 +84,9 @@ namespace NI.USI
                 }
                 // Keys are not reset, so a key number is never reused after Close.
                 keys_.Clear();
-                // The cleared environment key is still stored in environment_, so a later
-                // GetEnvironment_ returns a key that is no longer in the map.
+                // The environment was released with the other keys; the next GetEnvironment_
+                // creates a new one.
+                environment_ = 0;
                 alreadyOpen_ = false;
             }
         }
