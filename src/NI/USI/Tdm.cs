@@ -75,8 +75,9 @@ namespace NI.USI
         public void Close()
         {
             // Every key handed out, including the environment, is released and cleared here, even
-            // without a successful open, so keys from before a Close are invalid afterwards.
-            if (alreadyOpen_ || 0 != keys_.Count)
+            // without a successful open (an open file always holds keys), so keys from before a
+            // Close are invalid afterwards.
+            if (0 != keys_.Count)
             {
                 foreach(KeyValuePair<int, IntPtr> pair in keys_) 
                 {
