@@ -27,7 +27,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetUnit()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(channelId_, "unit_string");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "unit_string");
       // A missing property comes back as a bare object and is turned into an empty string.
       return (null != tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
@@ -37,7 +37,7 @@ namespace uspPluginWrapper
     /// </summary>
     public double GetMinimum()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(channelId_, "minimum");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "minimum");
       // Values that cannot be converted, such as arrays, give NaN.
       return ((null != tmp) && (typeof(Object) != tmp.GetType()) && (tmp is System.IConvertible)) ? ((System.IConvertible)tmp).ToDouble(null) : System.Double.NaN;
     }
@@ -47,7 +47,7 @@ namespace uspPluginWrapper
     /// </summary>
     public double GetMaximum()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(channelId_, "maximum");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "maximum");
       return ((null != tmp) && (typeof(Object) != tmp.GetType()) && (tmp is System.IConvertible)) ? ((System.IConvertible)tmp).ToDouble(null) : System.Double.NaN;                   
     }
 
@@ -91,7 +91,7 @@ namespace uspPluginWrapper
       if (0 == size)
         return;
 
-      valueContainer = (Object)tdm_.ChannelGetValues(
+      valueContainer = tdm_.ChannelGetValues(
                                             channelId_, 
                                             numberToSkip,
                                             System.Convert.ToUInt64(size));                  
@@ -141,7 +141,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetName()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(channelId_, "name");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "name");
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
     
@@ -150,7 +150,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetDescription()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(channelId_, "description");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "description");
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
 

@@ -42,8 +42,7 @@ namespace uspPluginWrapper
     public ni_dataplugin.IChannel GetChannel(UInt32 channelIndex)
     {
       Utils.InitRelation(tdm_, groupId_, "channels", ref channelIds_);
-      // Widening both values to UInt64 keeps the bounds test free of sign and cast problems.
-      if ((UInt64)channelIndex >= (UInt64)channelIds_.Length) 
+      if (channelIndex >= channelIds_.Length) 
       {
         throw new System.Exception("Illegal channel index!");
       }
@@ -56,7 +55,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetName()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(groupId_, "name");
+      Object tmp = tdm_.ElementGetPropertyValue(groupId_, "name");
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
 
@@ -65,7 +64,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetDescription()
     {
-      Object tmp = (Object)tdm_.ElementGetPropertyValue(groupId_, "description");
+      Object tmp = tdm_.ElementGetPropertyValue(groupId_, "description");
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
     

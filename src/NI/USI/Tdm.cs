@@ -120,21 +120,20 @@ namespace NI.USI
         /// <summary>
         /// Helper Function: Parses a c-array and converts it into an object
         /// </summary>
-        private static void ArrayToObject_<T>(System.IntPtr arrray, uint size, ref object target)
+        private static void ArrayToObject_<T>(System.IntPtr array, uint size, ref object target)
         {
-           T[] _ = new T[0];
+           T[] values = new T[0];
            // A size of 0 gives an empty array; a size above int.MaxValue overflows the int cast.
-           Array.Resize<T>(ref _, (int)size);
+           Array.Resize<T>(ref values, (int)size);
 
            for (uint i = 0; i < size; ++i)
            {
              // Element i lies at base plus i times the marshalled size, e.g. index 3 of a double
              // array is at base + 24.
-             IntPtr element = new System.IntPtr(arrray.ToInt64() + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)));
-             T _el = (T)System.Runtime.InteropServices.Marshal.PtrToStructure(element, typeof(T));
-             _[i] = (T)_el;
+             IntPtr element = new System.IntPtr(array.ToInt64() + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)));
+             values[i] = (T)System.Runtime.InteropServices.Marshal.PtrToStructure(element, typeof(T));
            }
-           target = (object)_;
+           target = values;
         }
        
         /// <summary>
@@ -211,7 +210,7 @@ namespace NI.USI
                 {
                   // With isTimeVal set, string values hold timestamps in the format set on the
                   // environment and are converted to DateTime.
-                  target = (DateTime)GetTime_(StringCStrW_(ptrs, ref status));
+                  target = GetTime_(StringCStrW_(ptrs, ref status));
                 }
                 else
                 {
@@ -224,7 +223,7 @@ namespace NI.USI
                 // environment's timestamp format.
                 Api.usiContainerChangeType(src, tUsiType.eStringUsi, ref status);
                 ptrs = Api.usiContainerGetScalarString(src, ref status);
-                target = (DateTime)GetTime_(StringCStrW_(ptrs, ref status));
+                target = GetTime_(StringCStrW_(ptrs, ref status));
                 Api.usiStringFree(ptrs, ref status);
                 break;
               // Types not listed leave target as it was.
@@ -273,27 +272,27 @@ namespace NI.USI
               case tUsiType.eByteStreamUsi:
                 if (!isTimeVal)
                 {
-                  string[] _ = new string[0];
-                  Array.Resize<string>(ref _, (int)size);
+                  string[] strings = new string[0];
+                  Array.Resize<string>(ref strings, (int)size);
                   // Each string is read by index; these are not passed to usiStringFree, unlike
                   // the scalar case.
                   for (uint i = 0; i < size; ++i)
                   {
                     IntPtr element = Api.usiContainerGetStringByIndex(src, i, ref status);
-                    _[i] = StringCStrW_(element, ref status);
+                    strings[i] = StringCStrW_(element, ref status);
                   }
-                  target = (Object)_;
+                  target = strings;
                 }
                 else
                 {
-                  DateTime[] _ = new DateTime[0];
-                  Array.Resize<DateTime>(ref _, (int)size);
+                  DateTime[] times = new DateTime[0];
+                  Array.Resize<DateTime>(ref times, (int)size);
                   for (uint i = 0; i < size; ++i)
                   {
                     IntPtr element = Api.usiContainerGetStringByIndex(src, i, ref status);
-                    _[i] = (DateTime)GetTime_(StringCStrW_(element, ref status));
+                    times[i] = GetTime_(StringCStrW_(element, ref status));
                   }
-                  target = (Object)_;
+                  target = times;
                 }
                 break;
               case tUsiType.eTimeUsi:
@@ -301,14 +300,14 @@ namespace NI.USI
                   // Times are changed to strings in place on the container before each element is
                   // read.
                   Api.usiContainerChangeType(src, tUsiType.eStringUsi, ref status);
-                  DateTime[] _ = new DateTime[0];
-                  Array.Resize<DateTime>(ref _, (int)size);
+                  DateTime[] times = new DateTime[0];
+                  Array.Resize<DateTime>(ref times, (int)size);
                   for (uint i = 0; i < size; ++i)
                   {
                     IntPtr element = Api.usiContainerGetStringByIndex(src, i, ref status);
-                    _[i] = (DateTime)GetTime_(StringCStrW_(element, ref status));
+                    times[i] = GetTime_(StringCStrW_(element, ref status));
                   }
-                  target = (Object)_;
+                  target = times;
                 }
                 break;
                 
@@ -878,7 +877,7 @@ namespace NI.USI
           wf_xunit_string = "";
           wf_time_pref = "relative";
           // The 1904-01-01 epoch is the default start time.
-          wf_start_time = (Object)(new DateTime(1904, 1, 1));
+          wf_start_time = new DateTime(1904, 1, 1);
 
           // The channel counts as a waveform only if wf_samples exists; if not, the defaults above
           // are returned.
@@ -892,7 +891,7 @@ namespace NI.USI
           wf_xname           = (string)ElementGetPropertyValueIfExists_<String>(channel, "wf_xname", "NoName");
           wf_xunit_string    = (string)ElementGetPropertyValueIfExists_<String>(channel, "wf_xunit_string", "");
           wf_time_pref       = (string)ElementGetPropertyValueIfExists_<String>(channel, "wf_time_pref", "relative");
-          wf_start_time      = (Object)ElementGetPropertyValueIfExists_<Object>(channel, "wf_start_time", (Object)(new DateTime(1904, 1, 1)));
+          wf_start_time      = ElementGetPropertyValueIfExists_<Object>(channel, "wf_start_time", new DateTime(1904, 1, 1));
                    
           return true;
         }
