@@ -27,7 +27,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetUnit()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "unit_string");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, Constants.unit);
       // A missing property comes back as a bare object and is turned into an empty string.
       return (null != tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
@@ -37,7 +37,7 @@ namespace uspPluginWrapper
     /// </summary>
     public double GetMinimum()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "minimum");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, Constants.minimum);
       // Values that cannot be converted, such as arrays, give NaN.
       return ((null != tmp) && (typeof(Object) != tmp.GetType()) && (tmp is System.IConvertible)) ? ((System.IConvertible)tmp).ToDouble(null) : System.Double.NaN;
     }
@@ -47,7 +47,7 @@ namespace uspPluginWrapper
     /// </summary>
     public double GetMaximum()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "maximum");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, Constants.maximum);
       return ((null != tmp) && (typeof(Object) != tmp.GetType()) && (tmp is System.IConvertible)) ? ((System.IConvertible)tmp).ToDouble(null) : System.Double.NaN;                   
     }
 
@@ -141,7 +141,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetName()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "name");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, Constants.name);
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
     
@@ -150,7 +150,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetDescription()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(channelId_, "description");
+      Object tmp = tdm_.ElementGetPropertyValue(channelId_, Constants.description);
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
 

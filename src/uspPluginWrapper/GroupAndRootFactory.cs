@@ -31,7 +31,7 @@ namespace uspPluginWrapper
     {
       
       // Channel keys are looked up lazily and cached for this group.
-      Utils.InitRelation(tdm_, groupId_, "channels", ref channelIds_);
+      Utils.InitRelation(tdm_, groupId_, Constants.channels, ref channelIds_);
       return System.Convert.ToUInt32(channelIds_.Length);
     }
     
@@ -41,7 +41,7 @@ namespace uspPluginWrapper
     /// <param name="channelIndex"></param>
     public ni_dataplugin.IChannel GetChannel(UInt32 channelIndex)
     {
-      Utils.InitRelation(tdm_, groupId_, "channels", ref channelIds_);
+      Utils.InitRelation(tdm_, groupId_, Constants.channels, ref channelIds_);
       if (channelIndex >= channelIds_.Length) 
       {
         throw new System.Exception("Illegal channel index!");
@@ -55,7 +55,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetName()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(groupId_, "name");
+      Object tmp = tdm_.ElementGetPropertyValue(groupId_, Constants.name);
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
 
@@ -64,7 +64,7 @@ namespace uspPluginWrapper
     /// </summary>
     public string GetDescription()
     {
-      Object tmp = tdm_.ElementGetPropertyValue(groupId_, "description");
+      Object tmp = tdm_.ElementGetPropertyValue(groupId_, Constants.description);
       return (null !=tmp) && (typeof(Object) != tmp.GetType()) ? tmp.ToString() : "";
     }
     
